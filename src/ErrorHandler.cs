@@ -40,9 +40,7 @@ namespace SWModules
         public ErrorHandler(int maxErrors, TimeSpan timeLimit, StringBuilder label, ErrorType errorType)
         {
             this.maxErrors = maxErrors;
-            // Only hours, minutes and seconds are kept, so any days in the given span are dropped:
-            // 1 day 2 hours becomes 2 hours.
-            this.timeLimit = new TimeSpan(timeLimit.Hours, timeLimit.Minutes, timeLimit.Seconds);
+            this.timeLimit = timeLimit;
             this.label.Clear();
             this.label.Append(label);
             this.errorType = errorType;

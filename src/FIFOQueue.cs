@@ -52,6 +52,8 @@ namespace SWModules
             if (count < qDepth)
             {
                 queue[head].processMessage = entry.processMessage;
+                queue[head].type = entry.type;
+                queue[head].errorCode = entry.errorCode;
                 queue[head].timeStamp = entry.timeStamp;
                 queue[head].state = entry.state;
                 // The entry's array must be no longer than qWidth, or the copy throws.

@@ -108,8 +108,7 @@ namespace SWModules
             WaitForPrompt();
             //Wait for ZReceive
             writeLine("rz -t 50 -B 1024 -w 1024 -r" + (char)CR);
-            // _zmodematt is never reset, so after MAXZMODEM failures in total every later transfer
-            // on this session fails at once.
+            _zmodematt = 0;
             while (_zmodematt < MAXZMODEM)
             {
                 // The pattern is a '*' followed by Zmodem's CAN character, which marks the start
@@ -136,6 +135,7 @@ namespace SWModules
         {
             int ret = 0;
             WaitForPrompt();
+            _zmodematt = 0;
             while (_zmodematt < MAXZMODEM)
             {
 
@@ -151,8 +151,6 @@ namespace SWModules
                     break;
                 }
             }
-            // ret is only set inside the loop, so when the attempts are already used up it stays 0
-            // and reception goes ahead.
             if (ret < 0) return ret;
 
             ZmodemReceiver txZMClient = new ZmodemReceiver(sp, true);
