@@ -75,8 +75,6 @@ public class OnBoardTests
             Assert.Contains("parsePOnly Errors exceeds limit", output.ToString());
         }
         finally { Console.SetOut(console); }
-        ErrorHandler.incrOptodeEHErrors();
-        ErrorHandler.incrEnqueueErrors();
     }
 
     [Fact]

@@ -116,4 +116,18 @@ public class SerialLineTests
         Assert.Equal(BinaryData(), File.ReadAllBytes(Path.Combine(local, "mission.cfg")));
         Directory.Delete(local, true);
     }
+
+    [Fact]
+    public void UploadGivesUpBeforeLoginAndRunsAfterIt()
+    {
+        using FarEnd far = new FarEnd();
+        string local = Path.Combine(far.Dir, "up");
+        Directory.CreateDirectory(local);
+        File.WriteAllText(Path.Combine(local, "next.bin"), "profile 2");
+        // Not logged in: the far end takes the command for a user name and never starts rz.
+        Assert.Equal(-3, far.Session.ZModemSendTransaction(Path.Combine(local, "next.bin")));
+        Assert.Equal(0, far.Session.Login());
+        Assert.Equal(0, far.Session.ZModemSendTransaction(Path.Combine(local, "next.bin")));
+        Assert.True(File.Exists(Path.Combine(far.Dir, "next.bin")));
+    }
 }
