@@ -15,10 +15,9 @@ namespace Microsoft.SPOT.Hardware
 {
     public static class Utility
     {
+        private static readonly DateTime started = Process.GetCurrentProcess().StartTime;
+
         /// <summary>Time since the process started, as the board's time since it booted.</summary>
-        public static TimeSpan GetMachineTime()
-        {
-            return DateTime.Now - Process.GetCurrentProcess().StartTime;
-        }
+        public static TimeSpan GetMachineTime() { return DateTime.Now - started; }
     }
 }
