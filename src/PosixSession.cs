@@ -169,6 +169,7 @@ namespace SWModules
             if (!WaitForPrompt()) return ((int)ERROR.NORESP);
             Debug.Print("Logging Out.");
             writeLine("exit " + (char)CR + (char)LF);
+            bLoggedIn = false;
             return 0;
         }
 
@@ -176,9 +177,9 @@ namespace SWModules
         {
             if (!WaitForPrompt()) return ((int)ERROR.NORESP);
             StringBuilder resp = new StringBuilder("broadcast ");
-            // Trailing CR/LF are trimmed so the message cannot end the command line early; the
-            // line ending is added here.
-            resp.Append(msg.Trim(_trimChars));
+            // CR/LF are trimmed from the ends and turned into spaces inside, so the message cannot
+            // end the command line early; the line ending is added here.
+            resp.Append(msg.Trim(_trimChars).Replace((char)CR, ' ').Replace((char)LF, ' '));
             resp.Append((char)CR); resp.Append((char)LF);
             Debug.Print("Broadcasting Message: " + resp);
             writeLine(resp.ToString());
@@ -244,6 +245,7 @@ namespace SWModules
         public int Login()
         {
             bool bsendUN = false;
+            bool bsentPW = false;
             int rval = 0;
             _loginatt = 0;
 
@@ -270,10 +272,13 @@ namespace SWModules
                         Debug.Print("Sending UserName: " + _username);
                         this.writeLine(_username + (char)CR);                       
                         _loginatt++;
+                        bsentPW = false;
                         break;
-                    // A password prompt does not use up an attempt, so a remote that keeps asking
-                    // for the password loops until some other response arrives.
+                    // A password prompt uses up an attempt only when it follows another one, so a
+                    // remote that keeps asking for the password gives up after MAXLOGINS.
                     case 2: // Send Password upon passwordprompt reception
+                        if (bsentPW) _loginatt++;
+                        bsentPW = true;
                         Debug.Print("GOT PASSWORD PROMPT");
                         Debug.Print("Sending Password.");
                         this.writeLine(_password + (char)CR);

@@ -45,9 +45,9 @@ namespace SWModules
         // Sci File methods
         public static void openSciFile(StringBuilder fileName)
         {
-            // OpenOrCreate starts at offset 0, so reopening an existing file overwrites it from
-            // the start rather than appending.
-            sciFile = new FileStream(fileName.ToString() + ".sci", FileMode.OpenOrCreate, FileAccess.Write); ;
+            // Create empties an existing file, so reopening it starts the file anew rather than
+            // appending.
+            sciFile = new FileStream(fileName.ToString() + ".sci", FileMode.Create, FileAccess.Write); ;
         }
 
         public static void closeSciFile()

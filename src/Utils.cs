@@ -39,7 +39,7 @@ namespace SWModules
                     if (inBytesIndx >= returnField.Length) return inBytesIndx;
                 }
             }
-            return 0;
+            return inBytesIndx;
         }
         /// <summary>
         /// Returns false, rather than throwing, when either range runs past its array.

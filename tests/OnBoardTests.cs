@@ -168,6 +168,7 @@ public class OnBoardTests
         Assert.Equal(4, Utils.getField(line, (byte)',', 2, ref field));
         Assert.Equal("35.1", Encoding.UTF8.GetString(field, 0, 4));
         Assert.Equal(0, Utils.getField(line, (byte)',', 3, ref field));
+        Assert.Equal(3, Utils.getField(Encoding.UTF8.GetBytes("12.5,3.2"), (byte)',', 1, ref field));
         byte[] shortField = new byte[2];
         Assert.Equal(2, Utils.getField(line, (byte)',', 1, ref shortField));
 

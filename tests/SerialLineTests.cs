@@ -79,7 +79,7 @@ public class SerialLineTests
     {
         using FarEnd far = new FarEnd();
         Assert.Equal(0, far.Session.Login());
-        Assert.Equal(0, far.Session.Broadcast("float surfaced\r\n"));
+        Assert.Equal(0, far.Session.Broadcast("float\rsurfaced\r\n"));
         Assert.Equal(0, far.Session.CheckForPrompt());
         Assert.Equal("float surfaced\n", File.ReadAllText(Path.Combine(far.Dir, "broadcast.log")));
     }
@@ -91,6 +91,15 @@ public class SerialLineTests
         Assert.Equal(0, far.Session.Login());
         Assert.Equal(0, far.Session.Logout());
         Assert.Equal(-2, far.Session.CheckForPrompt());
+    }
+
+    [Fact]
+    public void LoginAfterLogoutStartsOver()
+    {
+        using FarEnd far = new FarEnd();
+        Assert.Equal(0, far.Session.Login());
+        Assert.Equal(0, far.Session.Logout());
+        Assert.Equal(-2, far.Session.Login());
     }
 
     [Fact]
