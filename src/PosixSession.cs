@@ -298,7 +298,7 @@ namespace SWModules
             {
                 return (int)ERROR.NOLOGIN;
             }
-            return (int)SUCCESS;
+            return SUCCESS;
         }
 
         //Return Code of zero if search for string is succefull. Negative number otherwise
@@ -311,7 +311,7 @@ namespace SWModules
             while (true)
             {
                 int temp;
-                if ((temp = (int)Zmodem.Zmodem.readline(sp, READTIMEOUT)) > 0)//See if data is available to read
+                if ((temp = Zmodem.Zmodem.readline(sp, READTIMEOUT)) > 0)//See if data is available to read
                 {
                     // Masking to 7 bits keeps each byte a single ASCII character, so UTF8 decoding
                     // of one byte always succeeds.
@@ -335,8 +335,8 @@ namespace SWModules
                         return 0;
                     }
                 }
-                if (buffl >= MAXBUFF) { return ((int)-2); }
-                if (timeoutatt > (int)MAXERR)
+                if (buffl >= MAXBUFF) { return -2; }
+                if (timeoutatt > MAXERR)
                 {
                     Debug.Print("MAX Attempts reached, This came in:" + resp.ToString());
                     return -1;
@@ -365,7 +365,7 @@ namespace SWModules
             {
                 int temp;
                 int i;
-                if ((temp = (int)Zmodem.Zmodem.readline(sp, READTIMEOUT)) > 0)//See if data is available to read
+                if ((temp = Zmodem.Zmodem.readline(sp, READTIMEOUT)) > 0)//See if data is available to read
                 {
                     buff[buffl++] = (byte)(temp & 0x7F); //Simplify input to letters and numbers
                     resp.Append(Encoding.UTF8.GetChars(buff, buffl - 1, 1));
@@ -385,8 +385,8 @@ namespace SWModules
                         }
                     }
                 }
-                if (buffl >= MAXBUFF) { return ((int)-2); }
-                if (timeoutatt > (int)MAXERR)
+                if (buffl >= MAXBUFF) { return -2; }
+                if (timeoutatt > MAXERR)
                 {
                     Debug.Print("MAX Attempts reached, This came in:" + resp.ToString());
                     return -1;

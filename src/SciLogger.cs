@@ -25,7 +25,7 @@ namespace SWModules
         private static StringBuilder timeStamp = new StringBuilder(256);
         // To hold SBE41 and FlBB data to be logged to SCI file
         private static StringBuilder sbTemp = new StringBuilder(2000);
-        private static readonly byte[] CRLF = new byte[] { (byte)0x0D, (byte)0x0A };
+        private static readonly byte[] CRLF = new byte[] { 0x0D, 0x0A };
         private static readonly byte[] flbbID = System.Text.Encoding.UTF8.GetBytes("99/99/99");
         // for parsing
         public static Boolean gotCTD = false;
@@ -47,7 +47,7 @@ namespace SWModules
         {
             // Create empties an existing file, so reopening it starts the file anew rather than
             // appending.
-            sciFile = new FileStream(fileName.ToString() + ".sci", FileMode.Create, FileAccess.Write); ;
+            sciFile = new FileStream(fileName.ToString() + ".sci", FileMode.Create, FileAccess.Write);
         }
 
         public static void closeSciFile()

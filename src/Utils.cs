@@ -31,7 +31,7 @@ namespace SWModules
                 {
                     BeginCopy = true;
 
-                    if (inBytes[i] == token || inBytes[i] == (byte)0x0A || inBytes[i] == (byte)0x0D)
+                    if (inBytes[i] == token || inBytes[i] == 0x0A || inBytes[i] == 0x0D)
                         return inBytesIndx;
 
                     returnField[inBytesIndx++] = inBytes[i];
