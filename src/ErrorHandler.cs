@@ -48,7 +48,7 @@ namespace SWModules
             _messageQueue = MessageQueue.Instance;
             // One record is reused for every message; Enqueue copies its fields and bytes into the
             // queue's own slot, so refilling it later does not alter queued entries.
-            _msgQEntry = new QRecord(512, processMessage);
+            _msgQEntry = new QRecord(MessageQueue.width, processMessage);
         }
 
         public void logError()

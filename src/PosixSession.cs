@@ -123,12 +123,12 @@ namespace SWModules
                 }
             }
             if (_zmodematt >= MAXZMODEM)
-                return -3;
+                return (int)ERROR.NOZMODEM;
 
             ZmodemSender txZMClient = new ZmodemSender(sp, filename);
             while (txZMClient.doTasks())
             { }
-            return 0;
+            return SUCCESS;
         }
 
         public int ZModemReceiveTransaction(String remotefilename, String localdirectory)
@@ -170,7 +170,7 @@ namespace SWModules
             Debug.Print("Logging Out.");
             writeLine("exit " + (char)CR + (char)LF);
             bLoggedIn = false;
-            return 0;
+            return SUCCESS;
         }
 
         public int Broadcast(string msg)
@@ -183,7 +183,7 @@ namespace SWModules
             resp.Append((char)CR); resp.Append((char)LF);
             Debug.Print("Broadcasting Message: " + resp);
             writeLine(resp.ToString());
-            return 0;
+            return SUCCESS;
         }
 
         /// <summary>
@@ -233,7 +233,7 @@ namespace SWModules
             switch (ExpectEither(new string[] { "NO CARRIER",  CommandPrompt }))
             {
                 case 0: Debug.Print("Connection Dropped"); return ((int)ERROR.NOCARRIER);
-                case 1: Debug.Print("GOT CONSOLE PROMPT, LOGGED IN."); bLoggedIn = true; return 0;
+                case 1: Debug.Print("GOT CONSOLE PROMPT, LOGGED IN."); bLoggedIn = true; return SUCCESS;
             }
             return ((int)ERROR.NORESP);
         }
@@ -400,7 +400,7 @@ namespace SWModules
             switch (ExpectEither(new string[] { "NO CARRIER", CommandPrompt }))
             {
                 case 0: Debug.Print("NO CARRIER RECEIVED"); return ((int)ERROR.NOCARRIER); 
-                case 1: return 0;
+                case 1: return SUCCESS;
             }
             return ((int)ERROR.NORESP);
         }

@@ -28,8 +28,8 @@ namespace SWModules
 
         }
         /// <summary>
-        /// 512 matches MessageQueue.width, so a full record fits a queue slot.
+        /// A record of MessageQueue.width bytes fits a queue slot.
         /// </summary>
-        public QRecord(ProcessMessage pmsg) : this(512,pmsg) { }
+        public QRecord(ProcessMessage pmsg) : this(MessageQueue.width,pmsg) { }
     }
 }
