@@ -160,12 +160,12 @@ namespace SWModules
             optodeEHTimeNow = Utility.GetMachineTime();
             if (optodeEHErrors == 0)
             {
-                lastoptodeEHErrorTime = optodeEHTimeNow;
+                lastOptodeEHErrorTime = optodeEHTimeNow;
                 optodeEHErrors = 1;
             }
             else
             {
-                if ((optodeEHTimeNow - lastoptodeEHErrorTime) < optodeEHErrorTimeout)
+                if ((optodeEHTimeNow - lastOptodeEHErrorTime) < optodeEHErrorTimeout)
                 {
                     optodeEHErrors++;
                     if (optodeEHErrors > optodeEHErrorsLimit) { }
@@ -174,7 +174,7 @@ namespace SWModules
                 {
                     optodeEHErrors = 1;
                 }
-                lastoptodeEHErrorTime = optodeEHTimeNow;
+                lastOptodeEHErrorTime = optodeEHTimeNow;
             }
         }
         /// <summary>
@@ -261,7 +261,7 @@ namespace SWModules
         private static int optodeEHErrors = 0;
         private static int optodeEHErrorsLimit = 10;
         private static TimeSpan optodeEHErrorTimeout = new TimeSpan(0, 10, 0);
-        private static TimeSpan lastoptodeEHErrorTime = new TimeSpan();
+        private static TimeSpan lastOptodeEHErrorTime = new TimeSpan();
         private static TimeSpan optodeEHTimeNow = new TimeSpan();
 
         private static int enqueueErrors = 0;

@@ -153,9 +153,9 @@ namespace SWModules
             }
             if (ret < 0) return ret;
 
-            ZmodemReceiver txZMClient = new ZmodemReceiver(sp, true);
-            txZMClient.filePrefix = localdirectory;
-            while (txZMClient.doTasks())
+            ZmodemReceiver rxZMClient = new ZmodemReceiver(sp, true);
+            rxZMClient.filePrefix = localdirectory;
+            while (rxZMClient.doTasks())
             { }
             return SUCCESS;
         }
@@ -267,7 +267,7 @@ namespace SWModules
                     case 0: Debug.Print("Connection Dropped"); return ((int)PosixSession.ERROR.NOCARRIER);
 
                     case 1: //Send Username if ever receive login prompt again
-                        bsendUN = true; // Sends until bSend goes false
+                        bsendUN = true; // Sends until bsendUN goes false
                         Debug.Print("LOGIN PROMPT RECEIVED");
                         Debug.Print("Sending UserName: " + _username);
                         this.writeLine(_username + (char)CR);                       
@@ -394,9 +394,9 @@ namespace SWModules
             }
         }
 
-        public int SendCommand(string p)
+        public int SendCommand(string command)
         {
-            writeLine(p);
+            writeLine(command);
             switch (ExpectEither(new string[] { "NO CARRIER", CommandPrompt }))
             {
                 case 0: Debug.Print("NO CARRIER RECEIVED"); return ((int)ERROR.NOCARRIER); 
