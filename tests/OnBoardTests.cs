@@ -1,4 +1,4 @@
-// Tests of the on-board jobs (no serial line). They share static state (SV, MessageQueue.Instance,
+// Tests of the on-board modules (no serial line). They share static state (SV, MessageQueue.Instance,
 // SciLogger, ErrorHandler's counters), so they stand in one class, which xunit runs one at a time.
 using System;
 using System.IO;

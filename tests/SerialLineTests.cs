@@ -1,4 +1,4 @@
-// Tests of the serial-line jobs: each starts its own far end (socat on a pseudo-terminal running
+// Tests of the serial-line session: each starts its own far end (socat on a pseudo-terminal running
 // stubs/remote-host in a fresh directory) and talks to it through a SerialPort and PosixSession.
 using System;
 using System.Diagnostics;
